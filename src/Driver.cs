@@ -1,0 +1,14 @@
+namespace RLA 
+{
+	/// <summary>
+	/// Summary description for Driver.
+	/// </summary>
+	internal class Driver
+	{
+		/// <summary>
+		/// No members beyond the empty constructor.
+		/// </summary>
+		public Driver() 
+		{}
+	}
+}
