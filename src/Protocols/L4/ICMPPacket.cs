@@ -26,10 +26,9 @@ namespace RLA.Protocols.L4
 		public override byte IPv4ProtocolNumber { get { return 1; } }
 
 		/// <summary>
-		/// HeaderLength is counted here as 64, while ParsePacket reads fields only within the first
-		/// 64 bits.
+		/// The header is 8 bytes, the 64 bits within which ParsePacket reads its fields.
 		/// </summary>
-		public override uint HeaderLength { get { return 64; } }
+		public override uint HeaderLength { get { return 8; } }
 
 		/// <summary>
 		/// ICMP has no ports; -1 marks their absence.
