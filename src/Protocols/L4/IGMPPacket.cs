@@ -207,7 +207,7 @@ namespace RLA.Protocols.L4
 					dataValues.Add(new PacketDataValue("qqit", nqqi, (int)m_nPos * 8 + 72, 8));
 					dataValues.Add(new PacketDataValue("numsources", nNumSources, (int)m_nPos * 8 + 80, 16));
 					
-					for (uint i = 0; i < nNumSources && (m_nPos + 12 + (i + 1) * 4) < m_packet.Length; i++)
+					for (uint i = 0; i < nNumSources && (m_nPos + 12 + (i + 1) * 4) <= m_packet.Length; i++)
 						dataValues.Add(new PacketDataValue(
 							"srcaddr", Protocol.ToIPv4Address(this.GetBytesAt((uint)12 + (i * 4), 4)),
 							(int)m_nPos * 8 + 96 + (int)(i * 32), 32, new uint[] {i}
