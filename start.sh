@@ -8,7 +8,8 @@ cd "$(dirname "$0")"
 dotnet build RLA.csproj -nologo -v q
 dotnet build stubs/layerviewinstall.csproj -nologo -v q
 python3 stubs/reportserver.py &
-trap 'kill $!' EXIT
+server=$!
+trap 'kill $server' EXIT
 cd bin/Debug/net48
 export PATH="$PWD:$PATH"
 if [ -n "${DISPLAY:-}" ]; then mono RLA.exe "$@"; else xvfb-run -a mono RLA.exe "$@"; fi
