@@ -12,9 +12,8 @@ namespace RLA
 	/// </summary>
 	public class Dialogue
 	{
-		// The ends as address:port; the client sent the SYN or, joined mid-connection, the first packet seen
+		// The client's end as address:port: it sent the SYN or, joined mid-connection, the first packet seen
 		private string m_strClient;
-		private string m_strServer;
 
 		// Per direction (0: client to server, 1: server to client): the sequence number taken as 0,
 		// the bytes from sequence number 1 on, each byte's MsTime (0 while it has not been seen),
@@ -38,7 +37,6 @@ namespace RLA
 			// A SYN-ACK is the server's answer, so its sender is the server
 			bool bFromServer = (tp.Flags & (TCPPacket.FLAGS_SYN | TCPPacket.FLAGS_ACK)) == (TCPPacket.FLAGS_SYN | TCPPacket.FLAGS_ACK);
 			m_strClient = bFromServer ? GetDstEnd(p) : GetSrcEnd(p);
-			m_strServer = bFromServer ? GetSrcEnd(p) : GetDstEnd(p);
 		}
 
 		/// <summary>

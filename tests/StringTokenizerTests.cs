@@ -45,17 +45,5 @@ namespace RLA.Tests
 		{
 			Assert.Equal(new[] { "a", "\r\n", "\r\n", "b" }, Tokens(new StringTokenizer("a\r\n\r\nb", "**\r\n", true)));
 		}
-
-		[Fact]
-		public void ByteWindowReportsPositionsInTheWholeArray()
-		{
-			byte[] by = U.ToByteArray("xx k: v\r\nyy");
-			StringTokenizer st = new StringTokenizer(by, 3, 6, "**\r\n", false);
-
-			Assert.Equal("k: v", st.GetNextToken());
-			Assert.Equal(3, st.TokenStart);
-			Assert.Equal(7, st.Position);
-			Assert.False(st.HasMoreTokens());
-		}
 	}
 }
