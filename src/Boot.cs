@@ -11,6 +11,8 @@ namespace RLA
 		private static ReportResults g_reportResults;
 		private static PacketSniffer g_packetSniffer;
 		private static AppForm g_appForm;
+		private static bool g_bSniffing;
+		private static object g_sniffingLock = new object();
 
 		static public ReportResults ReportResults
 		{
@@ -36,9 +38,13 @@ namespace RLA
 		static public void SetSniffing( bool bSniffing )
 		{
 			// The UI may not exist yet, and in uninstall mode it is never created, so this is
-			// guarded.
-			if ( g_appForm != null )
-				g_appForm.SetSniffing( bSniffing );
+			// guarded; the state is kept for the UI to take when it is created.
+			lock ( g_sniffingLock )
+			{
+				g_bSniffing = bSniffing;
+				if ( g_appForm != null )
+					g_appForm.SetSniffing( bSniffing );
+			}
 		}
 
 		// Stops all Sniffing state machines and exits the application
@@ -97,6 +103,10 @@ namespace RLA
 
 			// Set up the application form, which boots UI threads
 			g_appForm = new AppForm();
+			lock ( g_sniffingLock )
+			{
+				g_appForm.SetSniffing( g_bSniffing );
+			}
 
 			// The install runs after the form is constructed but before the message loop starts,
 			// and blocks until it completes. A failure is only printed and the form still runs.

@@ -90,7 +90,7 @@ intptr_t CreateFile(const char *name, uint32_t access_mode, uint32_t share, void
 		return INVALID_HANDLE_VALUE;
 	}
 	for (i = 0; i < MAX_HANDLES; ++i) {
-		if (!handles[i] && !(handles[i] = malloc(sizeof(struct handle)))) {
+		if (!handles[i] && !(handles[i] = calloc(1, sizeof(struct handle)))) {
 			errno = ENOMEM;
 			return INVALID_HANDLE_VALUE;
 		}

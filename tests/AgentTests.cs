@@ -96,8 +96,28 @@ namespace RLA.Tests
 			}
 		}
 
+		/// <summary>
+		/// Starts the agent as its own entry point does, waits until its window says that it is
+		/// sniffing, runs the action, then closes the window; the agent must then end. Returns what it printed.
+		/// </summary>
+		private static string RunAgent(Action action)
+		{
+			return CaptureOutput(() => {
+				Thread tMain = new Thread(() => RunMain());
+				tMain.SetApartmentState(ApartmentState.STA);
+				tMain.Start();
+
+				Form form = null;
+				WaitFor(() => (form = Application.OpenForms.OfType<AppForm>().FirstOrDefault()) != null &&
+					form.Controls.Find("sniffing", true)[0].Text == "Sniffing");
+				action();
+				form.Invoke(new MethodInvoker(form.Close));
+				Assert.True(tMain.Join(30000));
+			});
+		}
+
 		[Fact]
-		public void AgentReportsCapturedHttpOnceAndEndsWithItsWindow()
+		public void AgentInstallsTheDriverAndReportsCapturedHttpOnce()
 		{
 			List<Dictionary<string, string>> reports = new List<Dictionary<string, string>>();
 			HttpListener reportListener = new HttpListener();
@@ -118,16 +138,7 @@ namespace RLA.Tests
 				catch (Exception) { }
 			}) { IsBackground = true }.Start();
 
-			Thread tMain = null;
-			string strOutput = CaptureOutput(() => {
-				tMain = new Thread(() => RunMain());
-				tMain.SetApartmentState(ApartmentState.STA);
-				tMain.Start();
-
-				Form form = null;
-				WaitFor(() => (form = Application.OpenForms.Cast<Form>().OfType<AppForm>().FirstOrDefault()) != null &&
-					form.Controls.Find("sniffing", true)[0].Text == "Sniffing");
-
+			string strOutput = RunAgent(() => {
 				int nPlainPort = Serve("\n", "welcome\r\n");
 				Assert.Equal("welcome\r\n", Exchange(nPlainPort, "hello\r\n"));
 				int nHttpPort = Serve("\r\n\r\n", "HTTP/1.1 200 OK\r\nContent-Length: 5\r\n\r\nhello");
@@ -148,14 +159,19 @@ namespace RLA.Tests
 						Assert.True(long.Parse(report["passivehttp." + strTime]) >= 0);
 					Assert.DoesNotContain(reports, r => r["passivehttp.host"].EndsWith(":" + nPlainPort));
 				}
-
-				form.Invoke(new MethodInvoker(form.Close));
-				Assert.True(tMain.Join(30000));
 			});
 			reportListener.Close();
 
 			Assert.Contains("Install driver: success", strOutput);
 			Assert.Contains("Closed driver handle", strOutput);
+		}
+
+		[Fact]
+		public void WindowSaysSniffingWhenTheDriverOpensBeforeIt()
+		{
+			File.WriteAllText(m_strState, "");
+
+			Assert.DoesNotContain("Install driver", RunAgent(() => { }));
 		}
 
 		[Fact]
