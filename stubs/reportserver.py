@@ -1,14 +1,13 @@
 #!/usr/bin/env python3
 # Stand-in for the report server that RLA posts its results to (ReportResults): it listens on
 # 127.0.0.1 at the port that the Server setting of src/RLA.ini names, takes the form POST at
-# /myspeed/MySpeedServer/report, appends each report's fields as one line to the log file
+# whatever path it comes to, appends each report's fields as one line to the log file
 # (first argument, default /tmp/rla-reports.log) and answers 200.
 import http.server
 import os
 import sys
 import urllib.parse
 
-REPORT_PATH = "/myspeed/MySpeedServer/report"
 LOG = sys.argv[1] if len(sys.argv) > 1 else "/tmp/rla-reports.log"
 
 
@@ -28,9 +27,6 @@ class ReportHandler(http.server.BaseHTTPRequestHandler):
 
     def do_POST(self):
         body = self.rfile.read(int(self.headers.get("Content-Length", 0))).decode("latin-1")
-        if self.path != REPORT_PATH:
-            self.answer(404, b"not found\n")
-            return
         fields = urllib.parse.parse_qsl(body, keep_blank_values=True)
         with open(LOG, "a") as log:
             log.write(" ".join("%s=%s" % field for field in fields) + "\n")

@@ -130,8 +130,7 @@ namespace RLA.Tests
 					{
 						HttpListenerContext ctx = reportListener.GetContext();
 						string strBody = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-						if (ctx.Request.Url.AbsolutePath == "/myspeed/MySpeedServer/report")
-							lock (reports) reports.Add(ParseForm(strBody));
+						lock (reports) reports.Add(ParseForm(strBody));
 						ctx.Response.Close();
 					}
 				}
