@@ -124,11 +124,12 @@ int DeviceIoControl(intptr_t h, uint32_t code, void *in, uint32_t in_size, void 
 		unsigned char *by = out;
 		size_t n = strlen(name), i;
 		struct ifreq ifr;
-		int fd = socket(AF_INET, SOCK_DGRAM, 0);
+		int fd;
 		if (out_size < 8 + 2 * n) {
 			errno = ERROR_INSUFFICIENT_BUFFER;
 			return 0;
 		}
+		fd = socket(AF_INET, SOCK_DGRAM, 0);
 		memset(by, 0, 8 + 2 * n);
 		memset(&ifr, 0, sizeof ifr);
 		strncpy(ifr.ifr_name, name, IF_NAMESIZE - 1);
