@@ -40,7 +40,9 @@ namespace RLA
 				}
 				if (!p.HasExited)
 					p.Kill();
-				return p.HasExited && p.ExitCode == 234;
+				bool bResult = p.HasExited && p.ExitCode == 234;
+				p.Close();
+				return bResult;
 			}
 			return false;
 		}
@@ -49,8 +51,10 @@ namespace RLA
 		{
 			get
 			{
-				// Any architecture value containing "64" selects the 64-bit installer executable.
-				string procarch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+				// Any architecture value containing "64" selects the 64-bit installer executable. A 32-bit
+				// process on 64-bit Windows sees x86 here, and the machine's own in PROCESSOR_ARCHITEW6432.
+				string procarch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ??
+					Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
 				return procarch != null &&
 					procarch.IndexOf("64") >= 0;
 			}
@@ -144,6 +148,8 @@ namespace RLA
 		{
 			// Kills any previous run first, so only one installer process is tracked per instance.
 			Stop();
+			if (m_process != null)
+				m_process.Close();
 
 			// An empty argument installs; "-uninstall" removes the driver.
 			m_process = GetInstallDriverProcess(bInstall ? "" : "-uninstall");

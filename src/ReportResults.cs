@@ -54,8 +54,8 @@ namespace RLA
 			{
 				m_results.Add(strQuery);
 			}
-			// Pulses after queueing so the post thread drains the queue; a pulse sent while that
-			// thread is busy posting is not kept.
+			// Pulses after queueing so the post thread drains the queue; that thread waits only
+			// while the queue is empty, so a pulse sent while it is busy posting is not needed.
 			lock (this)
 			{
 				Monitor.Pulse(this);
@@ -68,7 +68,8 @@ namespace RLA
 			{
 				lock (this)
 				{
-					Monitor.Wait(this);
+					if (m_bRunPost && m_results.Count == 0)
+						Monitor.Wait(this);
 				}
 
 				string result;
@@ -128,6 +129,9 @@ namespace RLA
 			{
 				Console.WriteLine("Could not post result: " + exc.Message);
 				Console.WriteLine(exc.StackTrace);
+				// An error status comes with a response, which holds the connection until closed
+				if (exc is WebException && ((WebException) exc).Response != null)
+					((WebException) exc).Response.Close();
 			}
 			finally
 			{

@@ -117,6 +117,8 @@ namespace RLA {
 
 				if (m_nPos >= m_s.Length)
 					return null;
+				// TokenStart is stored relative to the backing array, not the window.
+				m_nTokenStart = m_nPos + m_s.Start;
 				
 				int i = GetNextTokenPos(m_s.Length - m_nPos);
 				// With no further delimiter the token runs to the end; if a delimiter sits at the
@@ -223,8 +225,6 @@ namespace RLA {
 				// delimiter starts exactly here.
 				while (!m_bIncludeTokens && m_nPos < m_s.Length && GetNextTokenPos(nTknLen) == m_nPos)
 					m_nPos += nTknLen;
-				// TokenStart is stored relative to the backing array, not the window.
-				m_nTokenStart = m_nPos + m_s.Start;
 			}
 		}
 		#endregion

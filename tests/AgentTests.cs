@@ -116,10 +116,9 @@ namespace RLA.Tests
 			});
 		}
 
-		[Fact]
-		public void AgentInstallsTheDriverAndReportsCapturedHttpOnce()
+		/// <summary> Listens at the report server's address and keeps each posted form </summary>
+		private static HttpListener ListenForReports(List<Dictionary<string, string>> reports)
 		{
-			List<Dictionary<string, string>> reports = new List<Dictionary<string, string>>();
 			HttpListener reportListener = new HttpListener();
 			reportListener.Prefixes.Add(INI.Server.TrimEnd('/') + "/");
 			reportListener.Start();
@@ -136,6 +135,14 @@ namespace RLA.Tests
 				}
 				catch (Exception) { }
 			}) { IsBackground = true }.Start();
+			return reportListener;
+		}
+
+		[Fact]
+		public void AgentInstallsTheDriverAndReportsCapturedHttpOnce()
+		{
+			List<Dictionary<string, string>> reports = new List<Dictionary<string, string>>();
+			HttpListener reportListener = ListenForReports(reports);
 
 			string strOutput = RunAgent(() => {
 				int nPlainPort = Serve("\n", "welcome\r\n");
@@ -163,6 +170,21 @@ namespace RLA.Tests
 
 			Assert.Contains("Install driver: success", strOutput);
 			Assert.Contains("Closed driver handle", strOutput);
+		}
+
+		[Fact]
+		public void ResultAddedAsThePostThreadStartsIsPosted()
+		{
+			List<Dictionary<string, string>> reports = new List<Dictionary<string, string>>();
+			HttpListener reportListener = ListenForReports(reports);
+			ReportResults results = new ReportResults();
+			// Holding its lock keeps the post thread from reaching its wait before the result is added
+			lock (results)
+				results.AddResult("&first=1", null, "test", 1);
+
+			WaitFor(() => { lock (reports) return reports.Count == 1; }, 5);
+			results.Stop();
+			reportListener.Close();
 		}
 
 		[Fact]
@@ -251,6 +273,19 @@ namespace RLA.Tests
 			WaitFor(() => installer.Complete);
 			Assert.True(installer.Success);
 			Assert.False(LayerViewDriverInstaller.IsDriverInstalled());
+
+			// A 32-bit process on 64-bit Windows sees x86 and, beside it, the machine's own architecture
+			Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "x86");
+			Environment.SetEnvironmentVariable("PROCESSOR_ARCHITEW6432", "AMD64");
+			try
+			{
+				Assert.Contains("Running installer exe layerviewinstall64.exe", CaptureOutput(() => installer.StartInstall()));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", null);
+				Environment.SetEnvironmentVariable("PROCESSOR_ARCHITEW6432", null);
+			}
 		}
 
 		[Fact]

@@ -44,6 +44,17 @@ namespace RLA.Tests
 		}
 
 		[Fact]
+		public void IPv4HeaderLengthBelowFiveHasNoOptions()
+		{
+			byte[] frame = IPv4(99, U.ToByteArray("xyz"));
+			frame[14] = 0x44;
+			Packet p = new Packet(frame, 1);
+
+			Assert.Equal("IPv4 192.0.2.1 ==> 192.0.2.2", p.Layer3Packet.Description);
+			Assert.Equal("", Value(p.Layer3Packet, "options"));
+		}
+
+		[Fact]
 		public void UdpFrameDecodes()
 		{
 			byte[] udp = Be16(5353).Concat(Be16(53)).Concat(Be16(11)).Concat(Be16(0x1111)).Concat(U.ToByteArray("abc")).ToArray();
@@ -119,6 +130,17 @@ namespace RLA.Tests
 			Assert.Equal("4 - Filter-Mode-Change Record / CHANGE_TO_EXCLUDE_MODE", Value(igmpLayer, "group.type"));
 			Assert.Equal("239.1.2.3", Value(igmpLayer, "group.mcaddr"));
 			Assert.Equal("192.0.2.9", Value(igmpLayer, "group.srcaddr"));
+		}
+
+		[Fact]
+		public void IgmpV2QueryPaddedToTheEthernetMinimumStaysV2()
+		{
+			byte[] igmp = { 0x11, 100, 0, 0, 239, 1, 2, 3 };
+			Packet p = new Packet(IPv4(2, igmp).Concat(new byte[18]).ToArray(), 1);
+
+			Assert.Equal("100", Value(p.Layer4Packet, "maxresptime"));
+			Assert.Equal("239.1.2.3", Value(p.Layer4Packet, "groupip"));
+			Assert.DoesNotContain(p.Layer4Packet.DataValues, v => v.Field == "qrv");
 		}
 
 		[Fact]

@@ -109,7 +109,7 @@ namespace RLA.Protocols.L3
 					new PacketDataValue( "checksum", HeaderChecksum, (int)m_nPos*8+80,16),
 					new PacketDataValue( "srcip", srcIP, (int)m_nPos*8+96,32),
 					new PacketDataValue( "dstip", dstIP, (int)m_nPos*8+128,32),
-					new PacketDataValue( "options", Options, (int)m_nPos*8+160,(int)(IHL-5)*32),
+					new PacketDataValue( "options", Options, (int)m_nPos*8+160,(int)(IHL > 5 ? IHL-5 : 0)*32),
 			};
 
 			// The addresses are formatted once and reused here, rather than being read from the
@@ -250,8 +250,8 @@ namespace RLA.Protocols.L3
 		public byte[] Options
 		{
 			// The options run from byte 20 up to the header length: with IHL 6 this is 4 bytes.
-			// With IHL below 5 the uint subtraction wraps around.
-			get { return GetBytesAt( 20, (IHL - 5) * 4 ); }
+			// With IHL below 5 there are none.
+			get { return GetBytesAt( 20, IHL > 5 ? (IHL - 5) * 4 : 0 ); }
 		}
 
 		

@@ -168,7 +168,7 @@ namespace RLA.Protocols.L4
 				// the IGMP version is uncertain, but this next part indicates it
 				// we start with v3, step down to 2 or 1 or as required
 				uint nIgmpVer = 3;
-				uint nPktLen = (uint)m_packet.Length - m_nPos;
+				uint nPktLen = m_nLen;
 				
 				if (nPktLen != 8 && nPktLen < 12)
 				{
@@ -261,11 +261,11 @@ namespace RLA.Protocols.L4
 						i += 32;
 					}
 					
-					// get the auxiliary data
-					if (nAuxDataLen * 8 > nPktBits - i)
+					// get the auxiliary data, whose length counts 32-bit words
+					if (nAuxDataLen * 32 > nPktBits - i)
 						break;
-					dataValues.Add(new PacketDataValue("group.aux", this.GetBytesAt(i / (uint)8, nAuxDataLen), (int)(m_nPos * 8 + i), (int)(nAuxDataLen * 8), new uint[] {g, 0}));
-					i += nAuxDataLen * 8;
+					dataValues.Add(new PacketDataValue("group.aux", this.GetBytesAt(i / (uint)8, nAuxDataLen * 4), (int)(m_nPos * 8 + i), (int)(nAuxDataLen * 32), new uint[] {g, 0}));
+					i += nAuxDataLen * 32;
 				}
 				
 				this.Description = "IGMP " + sTypeDescription;
