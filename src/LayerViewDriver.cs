@@ -335,7 +335,7 @@ namespace RLA
 				// bytes of frame. A trailing record with 4 or fewer bytes left is not parsed.
 				while ( b && nPos + 4 < nReadBytes )
 				{
-					int nPacketLen = (int)( ( temp[nPos+0] | ( temp[nPos+1] << 8 ) | ( temp[nPos+2] << 16 ) | ( temp[nPos+3] << 24 ) ) );
+					int nPacketLen = temp[nPos+0] | ( temp[nPos+1] << 8 ) | ( temp[nPos+2] << 16 ) | ( temp[nPos+3] << 24 );
 
 					// The copy is clamped to the bytes left in the whole buffer, not to
 					// nReadBytes, so a length larger than what was read still copies from the rest

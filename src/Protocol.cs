@@ -7,7 +7,7 @@ namespace RLA
 	{
 		public static Layer3Packet FromEtherType(uint nEtherType)
 		{
-			switch ((int) nEtherType)
+			switch (nEtherType)
 			{
 				case 0x0800:
 					return new RLA.Protocols.L3.IPv4Packet();
@@ -26,7 +26,7 @@ namespace RLA
 			uint nPos,
 			uint nLen)
 		{
-			switch ((int) nEtherType)
+			switch (nEtherType)
 			{
 				case 0x0800:
 					return RLA.Protocols.L3.IPv4Packet.ParseIPv4Packet(
@@ -49,7 +49,7 @@ namespace RLA
 			uint nPos,
 			uint nLen)
 		{
-			switch ((int) nProtocol)
+			switch (nProtocol)
 			{
 				case 1:
 					return Protocols.L4.ICMPPacket.ParseICMPPacket(

@@ -276,7 +276,7 @@ namespace RLA.Protocols.L3
 
 			// The length passed on is taken from the header's TotalLength, not from the bytes
 			// actually captured, so it can exceed what remains in the buffer.
-			return (Layer4Packet)RLA.Protocol.FromIPv4ProtocolNumber( this.Protocol, ref m_packet, posNext, TotalLength - HeaderLength );
+			return RLA.Protocol.FromIPv4ProtocolNumber( this.Protocol, ref m_packet, posNext, TotalLength - HeaderLength );
 		}
 	}
 }

@@ -85,7 +85,7 @@ namespace RLA.Protocols.L4
 		 */
 		private static string GetTypeDescription(uint nType)
 		{
-			switch ((int) nType)
+			switch (nType)
 			{
 				case 0:
 					return "Echo Reply";
@@ -155,7 +155,7 @@ namespace RLA.Protocols.L4
 		private static string GetCodeDescription(uint nType, uint nCode)
 		{
 			// Combines type and code into one key, e.g. type 3 with code 1 becomes 0x301.
-			switch ((int) ((nType << 8) | nCode))
+			switch ((nType << 8) | nCode)
 			{
 				case 0x300:
 					return "Destination network unreachable";

@@ -25,7 +25,7 @@ namespace RLA.Protocols.L4
 		public override byte IPv4ProtocolNumber
 		{
 			// i'm not even sure this is the right spot to return this (pretty sure it is, though)
-			get { return (byte)0x02; }
+			get { return 0x02; }
 		}
 		
 		public override uint HeaderLength
@@ -187,11 +187,11 @@ namespace RLA.Protocols.L4
 				// num of source addresses
 				// next:		*num_source_addresses
 				// specify large endian byte order
-				uint nqqic = (uint)(nIgmpVer == 3 ? (int)this.GetUIntAt(72, 8) : 0);
+				uint nqqic = nIgmpVer == 3 ? this.GetUIntAt(72, 8) : 0;
 				uint nqqi = (nqqic < 128 ? nqqic : (((this.GetUIntAt(76, 4) | 0x10)//qqi mantissa
 								// exponent
 								<< ((int)this.GetUIntAt(73, 3) + 3))));
-				uint nNumSources = (uint)(nIgmpVer == 3 ? (int)this.GetUIntAt(80, 16) : 0);
+				uint nNumSources = nIgmpVer == 3 ? this.GetUIntAt(80, 16) : 0;
 				
 				dataValues.Add(new PacketDataValue("maxrespcode", nMaxRespCode, (int)m_nPos * 8 +  8, 8));
 				dataValues.Add(new PacketDataValue("maxresptime", nMaxRespTime, (int)m_nPos * 8 +  8, 8));
@@ -209,7 +209,7 @@ namespace RLA.Protocols.L4
 					
 					for (uint i = 0; i < nNumSources && (m_nPos + 12 + (i + 1) * 4) <= m_packet.Length; i++)
 						dataValues.Add(new PacketDataValue(
-							"srcaddr", Protocol.ToIPv4Address(this.GetBytesAt((uint)12 + (i * 4), 4)),
+							"srcaddr", Protocol.ToIPv4Address(this.GetBytesAt(12 + i * 4, 4)),
 							(int)m_nPos * 8 + 96 + (int)(i * 32), 32, new uint[] {i}
 						));
 				}
@@ -251,20 +251,20 @@ namespace RLA.Protocols.L4
 					i += 8;
 					dataValues.Add(new PacketDataValue("group.numsources", nNumSources, (int)(m_nPos * 8 + i), 16, new uint[] {g, 0}));
 					i += 16;
-					dataValues.Add(new PacketDataValue("group.mcaddr", Protocol.ToIPv4Address(this.GetBytesAt(i / (uint)8, 4)), (int)(m_nPos * 8 + i), 32, new uint[] {g, 0}));
+					dataValues.Add(new PacketDataValue("group.mcaddr", Protocol.ToIPv4Address(this.GetBytesAt(i / 8, 4)), (int)(m_nPos * 8 + i), 32, new uint[] {g, 0}));
 					i += 32;
 					
 					// get the source addresses
 					for (uint a = 0; a < nNumSources && i + 32 <= nPktBits; a++)
 					{
-						dataValues.Add(new PacketDataValue("group.srcaddr", Protocol.ToIPv4Address(this.GetBytesAt(i / (uint)8, 4)), (int)(m_nPos * 8 + i), 32, new uint[] {g, a}));
+						dataValues.Add(new PacketDataValue("group.srcaddr", Protocol.ToIPv4Address(this.GetBytesAt(i / 8, 4)), (int)(m_nPos * 8 + i), 32, new uint[] {g, a}));
 						i += 32;
 					}
 					
 					// get the auxiliary data, whose length counts 32-bit words
 					if (nAuxDataLen * 32 > nPktBits - i)
 						break;
-					dataValues.Add(new PacketDataValue("group.aux", this.GetBytesAt(i / (uint)8, nAuxDataLen * 4), (int)(m_nPos * 8 + i), (int)(nAuxDataLen * 32), new uint[] {g, 0}));
+					dataValues.Add(new PacketDataValue("group.aux", this.GetBytesAt(i / 8, nAuxDataLen * 4), (int)(m_nPos * 8 + i), (int)(nAuxDataLen * 32), new uint[] {g, 0}));
 					i += nAuxDataLen * 32;
 				}
 				
