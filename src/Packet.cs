@@ -1,5 +1,3 @@
-using System.Timers;
-
 namespace RLA
 {
 	/// <summary>
