@@ -243,9 +243,9 @@ namespace RLA.Protocols.L4
 				// parse each group record
 				for (uint g = 0; g < nNumGroupRecords && i + 64 <= nPktBits; g++)
 				{
-					uint nType1 = this.GetUIntAt(i, 8), nAuxDataLen = this.GetUIntAt(i + 8, 8), nNumSources = this.GetUIntAt(i + 16, 16);
+					uint nGroupType = this.GetUIntAt(i, 8), nAuxDataLen = this.GetUIntAt(i + 8, 8), nNumSources = this.GetUIntAt(i + 16, 16);
 					
-					dataValues.Add(new PacketDataValue("group.type", nType1, (int)(m_nPos * 8 + i), 8, new uint[] {g, 0}, ""+nType1+" - "+GetGroupTypeDescription(nType1)));
+					dataValues.Add(new PacketDataValue("group.type", nGroupType, (int)(m_nPos * 8 + i), 8, new uint[] {g, 0}, ""+nGroupType+" - "+GetGroupTypeDescription(nGroupType)));
 					i += 8;
 					dataValues.Add(new PacketDataValue("group.auxlen", nAuxDataLen, (int)(m_nPos * 8 + i), 8, new uint[] {g, 0}));
 					i += 8;
